@@ -69,23 +69,22 @@ namespace NordeBex.ClientLib.Portable {
 		private static void GetUser(UserService.BackendServiceClient srv, string auth, Action<Exception> error, Action<User> callback) {
 			srv.BeginGetUser(auth,
 				(e, x) => {
-					// Each known code calls error and then still reaches the throw below. Any
-					// other exception, or an unknown code, goes only to that throw, which
-					// BeginSendCommandXml catches and swallows.
+					// Each known code reaches error as its own exception. Any other exception, or an
+					// unknown code, reaches it as LoginNetworkException.
 					if (e is BaseClient.ServerException) {
 						switch ((e as BaseClient.ServerException).ResultCode) {
 							case "UnknownUser":
 								error(new LoginUserException("Unknown user"));
-								break;
+								return;
 							case "WrongPassword":
 								error(new LoginPasswordException("Wrong password"));
-								break;
+								return;
 							case "NotValidated":
 								error(new LoginNotValidatedException("E-mail is not validated"));
-								break;
+								return;
 						}
 					}
-					throw new LoginNetworkException(e.Message, e);
+					error(new LoginNetworkException(e.Message, e));
 				},
 				(UserService.ResponseUser r) => {
 					User u = User.From(r.User, auth);
@@ -137,8 +136,8 @@ namespace NordeBex.ClientLib.Portable {
 			}
 
 			srv.BeginGetSalt(email, (e, x) => {
-				// 6 matches RemoteResponseExecutionResultEnum.Fail.
-				if ((int)e.HResult == 6) {
+				// A Fail result means the server refused the login itself.
+				if ((e as BaseClient.ServerException)?.ResultCode == "Fail") {
 					error(new LoginUserException(e.Message));
 					return;
 				} else if (e.HResult != 0) {
