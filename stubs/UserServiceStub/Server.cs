@@ -235,6 +235,7 @@ namespace UserServiceStub {
 					return new RemoteResponse();
 				case "GetRealmConfig": {
 					var realm = data.Realms.FirstOrDefault(r => r.RealmID == int.Parse(Arg("realmID"))) ?? throw new Fault(Fail, "Unknown realm " + Arg("realmID"));
+					// A copy through the serializer, so the stored realm keeps its own ExternalLoginUrl.
 					var holder = new XElement("Copy");
 					serializer.SerializeProperty(realm.GetType(), "Realm", realm, holder);
 					var config = serializer.Deserialize<ResponseRealmConfigRealmConfig>(holder.Element("Realm"));
