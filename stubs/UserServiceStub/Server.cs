@@ -146,7 +146,7 @@ namespace UserServiceStub {
 				case "Create": {
 					CheckFree(Arg("email"), null, null);
 					CheckMail(Arg("email"));
-					bool invited = invitations.GetValueOrDefault(Arg("email")) == Arg("invitation") && Arg("invitation") != "";
+					bool invited = invitations.GetValueOrDefault(Arg("email")) == Arg("invitation");
 					if (Arg("invitation") != "" && !invited)
 						throw new Fault(TokenFail, "The invitation is not open for " + Arg("email"));
 					var user = AddUser(Arg("email"), Arg("email"), Arg("salt"), Arg("hash"), invited, command);
@@ -185,7 +185,7 @@ namespace UserServiceStub {
 				throw new Fault(TokenFail, "Wrong app token");
 			switch (command.Name.LocalName) {
 				case "GetUserID":
-					return new ResponseUser { User = Found(data.Users.FirstOrDefault(u => u.ID == int.Parse(Arg("id")))) };
+					return new ResponseUser { User = Found(ById(Arg("id"))) };
 				case "GetUserMail":
 					return new ResponseUser { User = Found(ByMail(Arg("email"))) };
 				case "GetUserLogin":
@@ -228,7 +228,7 @@ namespace UserServiceStub {
 					return new ResponseUser { User = user };
 				}
 				case "SetPassword":
-					Found(data.Users.FirstOrDefault(u => u.ID == int.Parse(Arg("userid")))).Hash = Arg("hash");
+					Found(ById(Arg("userid"))).Hash = Arg("hash");
 					return new RemoteResponse();
 				case "ConfirmValidEmail":
 					Found(ByMail(Arg("email"))).IsValidated = true;
@@ -248,6 +248,11 @@ namespace UserServiceStub {
 
 		StoredUser ByMail(string email) {
 			return data.Users.FirstOrDefault(u => u.EMail == email);
+		}
+
+		StoredUser ById(string id) {
+			int number = int.Parse(id);
+			return data.Users.FirstOrDefault(u => u.ID == number);
 		}
 
 		StoredUser ByGuid(string guid) {

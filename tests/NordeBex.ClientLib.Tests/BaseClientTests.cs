@@ -79,7 +79,7 @@ namespace NordeBex.ClientLib.Tests {
 			listener.Close();
 		}
 
-		static Task<T> Call<T>(Action<Action<Exception, XElement>, Action<T>> start) {
+		internal static Task<T> Call<T>(Action<Action<Exception, XElement>, Action<T>> start) {
 			var done = new TaskCompletionSource<T>();
 			start((e, x) => done.TrySetException(e), r => done.TrySetResult(r));
 			return done.Task.WaitAsync(TimeSpan.FromSeconds(30));

@@ -33,13 +33,11 @@ namespace NordeBex.ClientLib.Tests {
 		}
 
 		static Task<T> Call<T>(Action<Action<Exception>, Action<T>> start) {
-			var done = new TaskCompletionSource<T>();
-			start(e => done.TrySetException(e), r => done.TrySetResult(r));
-			return done.Task.WaitAsync(TimeSpan.FromSeconds(30));
+			return BaseClientTests.Call<T>((error, callback) => start(e => error(e, null), callback));
 		}
 
 		static Task<T> Service<T>(Action<BackendServiceClient, Action<Exception, XElement>, Action<T>> start) {
-			return Call<T>((error, callback) => start(ServiceConnection.GetService(), (e, x) => error(e), callback));
+			return BaseClientTests.Call<T>((error, callback) => start(ServiceConnection.GetService(), error, callback));
 		}
 
 		static async Task<string> ServerError(Task call) {
