@@ -228,10 +228,9 @@ namespace NordeBex.ClientLib.RPC {
 			if (activeCallsCounter <= 0)
 				throw new InvalidOperationException("activeCallsCounter[" + activeCallsCounter + "] went out of sync!?");
 			try {
-				Interlocked.Decrement(ref activeCallsCounter);
-				// This only latches to -1 when an AllCompleted handler is attached. Without one,
-				// the client can be reused.
-				if (activeCallsCounter == 0 && AllCompleted != null) {
+				// Only the call whose decrement reaches 0 fires. This only latches to -1 when an
+				// AllCompleted handler is attached. Without one, the client can be reused.
+				if (Interlocked.Decrement(ref activeCallsCounter) == 0 && AllCompleted != null) {
 					activeCallsCounter = -1;
 					AllCompleted(this, new EventArgs());
 				}
