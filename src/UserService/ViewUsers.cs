@@ -74,7 +74,7 @@ namespace NordeBex.ClientLib.UserService
 		public string Company { get; set; }
 		public string Language { get; set; }
 		/// <summary>
-		/// FLAGGED BY USER: The user has opted to receive newsletters.
+		/// The user has opted to receive newsletters.
 		/// </summary>
 		public bool Newsletter { get; set; }
 

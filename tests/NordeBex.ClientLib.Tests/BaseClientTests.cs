@@ -13,7 +13,7 @@ using Xunit;
 
 namespace NordeBex.ClientLib.Tests {
 	/// <summary>
-	/// Job 11: BaseClient as the base of another RPC client, against a loopback listener that records each
+	/// BaseClient as the base of another RPC client, against a loopback listener that records each
 	/// request and sends back Reply.
 	/// </summary>
 	public class BaseClientTests : IDisposable {
