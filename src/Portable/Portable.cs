@@ -87,8 +87,7 @@ namespace NordeBex.ClientLib.Portable {
 					error(new LoginNetworkException(e.Message, e));
 				},
 				(UserService.ResponseUser r) => {
-					User u = User.From(r.User, auth);
-					callback(u);
+					callback(User.From(r.User, auth));
 				}
 			);
 		}
@@ -121,7 +120,6 @@ namespace NordeBex.ClientLib.Portable {
 			UserService.BackendServiceClient srv, string login, 
 			string password, Action<Exception> error, Action<string> callback
 		) {
-			string auth;
 			string email = login, superemail = null;
 			{
 				// Parse the login into email and superemail
@@ -148,8 +146,7 @@ namespace NordeBex.ClientLib.Portable {
 				if (superemail == null) {
 					// The auth string is "email:hash". The hash is Hash(Hash(password+salt,
 					// HashCount)+salt, 1).
-					auth = email + ":" + Hash(Hash(password + r.Salt, r.HashCount) + r.Salt, 1);
-					callback(auth);
+					callback(email + ":" + Hash(Hash(password + r.Salt, r.HashCount) + r.Salt, 1));
 				} else {
 					srv.BeginGetSalt(superemail, (se, sx) => {
 						if (se.HResult != 0) {
@@ -159,8 +156,7 @@ namespace NordeBex.ClientLib.Portable {
 					}, (UserService.ResponseSalt sr) => {
 						// Inner hash uses the superemail's salt and count. The outer round uses
 						// the first user's salt.
-						auth = email + ":" + superemail + ":" + Hash(Hash(password + sr.Salt, sr.HashCount) + r.Salt, 1);
-						callback(auth);
+						callback(email + ":" + superemail + ":" + Hash(Hash(password + sr.Salt, sr.HashCount) + r.Salt, 1));
 					});
 				}
 			});

@@ -164,14 +164,12 @@ namespace NordeBex.ClientLib.RPC {
 				var beginBoundaryBytes = Encoding.ASCII.GetBytes("--" + border + "\r\n");
 				var endBoundaryBytes = Encoding.ASCII.GetBytes("--" + border + "--");
 				byte[] linebreakBytes = Encoding.ASCII.GetBytes("\r\n");
-				string binId;
 				string fileheaderTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\n" + "Content-Type: application/octet-stream\r\n\r\n";
 				// Each part's name and filename are both its key, e.g. "f0", which is how the
 				// server matches the ":f0" reference in the XML.
 				foreach(KeyValuePair<string, byte[]> binary in binaries) {
 					rs.Write(beginBoundaryBytes, 0, beginBoundaryBytes.Length);
-					binId = binary.Key;
-					string header = string.Format(fileheaderTemplate, binary.Key, binId);
+					string header = string.Format(fileheaderTemplate, binary.Key, binary.Key);
 					var fileheader = Encoding.UTF8.GetBytes(header);
 					rs.Write(fileheader, 0, fileheader.Length);
 					rs.Write(binary.Value, 0, binary.Value.Length);
